@@ -156,13 +156,69 @@ sealed class Builder {
     /// opener fails with IOException instead of running at the same time. The installation and
     /// running-game checks happen while the lock is held.
     /// </summary>
-    internal (int Count, string Message) ImportSaves(string source, string output) {
+    internal (int Imported, string? BackupDirectory) ImportSaves(string source, string output) {
         Directory.CreateDirectory(home);
         using FileStream lockFile = new(Path.Combine(home, "build.lock"),
             FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         if (!CanUpdate(output)) throw new IOException(SetupLanguage.Text("Seleciona primeiro uma instalação do BelneLor.", "Select a BelneLor installation first."));
         if (GameRunning(output)) throw new IOException(SetupLanguage.Text("Fecha o jogo antes de importar as partidas.", "Close the game before importing saves."));
         return SaveImporter.Import(source, output);
+    }
+    /// <summary>
+    /// Holds build.lock like ImportSaves. The chosen copy is verified as CheckAsync verifies it and
+    /// its romfs and exefs are put where CanUpdate finds them; with no new copy, an updatable
+    /// install is its own input. The source marker is written before the long work, so a canceled
+    /// build's folder is accepted on retry, and the build marker only once the build tool succeeds.
+    /// </summary>
+    internal async Task BuildAsync(string source, string output, bool warmShaders, bool dlss, bool fsr4,
+        BuildProfile profile, IProgress<BuildUpdate> report, CancellationToken token) {
+        output = Path.GetFullPath(output);
+        Directory.CreateDirectory(home);
+        using FileStream lockFile = new(Path.Combine(home, "build.lock"),
+            FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        if (GameRunning(output)) throw new IOException(SetupLanguage.Text("Fecha o jogo antes de o compilar.", "Close the game before building it."));
+        CheckDestination(output);
+        await PrepareToolsAsync(report, token);
+        string? installed = InstalledVersion(output);
+        Directory.CreateDirectory(output);
+        string marker = Path.Combine(output, ".calsatra-source");
+        string identity = File.Exists(source) ? FileIdentity(source) : source.Length == 0 ? "" : Path.GetFullPath(source);
+        bool import = !CanUpdate(output) || identity.Length > 0 && identity != File.ReadAllText(marker);
+        if (import) await CheckAsync(source, report, token);
+        File.Delete(Path.Combine(output, ".calsatra-built"));
+        if (import) {
+            RemoveOwnedDirectory(Path.Combine(output, ".calsatra-exefs"));
+            await WriteAtomicAsync(marker, identity, token);
+            string staging = Path.Combine(output, ".calsatra-input");
+            RemoveOwnedDirectory(staging);
+            if (Directory.Exists(source)) {
+                string input = InputFolder(source);
+                await Task.Run(() => {
+                    SaveImporter.CopyFolder(new(Path.Combine(input, "romfs")), Path.Combine(staging, "romfs"));
+                    SaveImporter.CopyFolder(new(Path.Combine(input, "exefs")), Path.Combine(staging, "exefs"));
+                }, token);
+            } else if (await IdentifyAsync(source, token) == "NXAR") {
+                await RunAsync(Importer, ["extract", source, staging], Payload, report, token);
+            } else {
+                await RunAsync(Python, ["-I", "nx2/nup.py", source, "--extract", staging], Payload, report, token, EngineEnvironment());
+            }
+            RemoveOwnedDirectory(Path.Combine(output, "romfs"));
+            Directory.Move(Path.Combine(staging, "romfs"), Path.Combine(output, "romfs"));
+            // exefs comes last, so CanUpdate accepts the folder only once both parts are in place.
+            Directory.Move(Path.Combine(staging, "exefs"), Path.Combine(output, ".calsatra-exefs"));
+            RemoveOwnedDirectory(staging);
+        }
+        string cache = Path.Combine(Tools, "cpm");
+        if (installed is not null && Directory.Exists(At(installed)) && !Directory.Exists(cache))
+            Directory.Move(At(installed), cache);
+        List<string> args = ["-I", "nx2/make_game.py", output, "--jobs", profile.Jobs.ToString(CultureInfo.InvariantCulture)];
+        if (warmShaders) args.Add("--warm-shaders");
+        if (dlss) args.Add("--dlss");
+        if (fsr4) args.Add("--fsr4");
+        await RunAsync(Python, args, Payload, report, token, EngineEnvironment());
+        await WriteAtomicAsync(Path.Combine(output, ".calsatra-built"), EngineVersion, token);
+        PrepareGameLogs(output);
+        await CreateDesktopLauncherAsync(output, token);
     }
     static string GameExecutable(string output) => Path.Combine(output, "Calsatra-Ocarina.exe");
     /// <summary>

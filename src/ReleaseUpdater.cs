@@ -40,7 +40,7 @@ internal static class ReleaseUpdater {
 
     // A new setup is the only owner of the launcher interface. It can restart an
     // already downloaded executable before ordinary GitHub polling begins.
-    internal static bool OpenInstalledUpdate(string home, string source) {
+    internal static bool OpenInstalledUpdate(string home, string? source) {
         // Returns true only after a newer downloaded package has been started. A missing or
         // unparsable checkpoint, a version not above Current, a missing package or a failed launch
         // all return false.
@@ -94,7 +94,7 @@ internal static class ReleaseUpdater {
     /// Passes home in BELNELOR_HOME and runs the package from its own folder; setting
     /// Environment requires UseShellExecute to be false.
     /// </summary>
-    internal static Process Start(string package, string home, string mode, string argument) {
+    internal static Process Start(string package, string home, string mode, string? argument) {
         ProcessStartInfo startInfo = new() {
             FileName = package,
             UseShellExecute = false,

@@ -96,7 +96,7 @@ internal static class SaveImporter {
     /// Files are copied without overwrite, so the destination is expected to be new. Each
     /// subdirectory is checked for links by the recursive call.
     /// </summary>
-    private static void CopyFolder(DirectoryInfo source, string destination) {
+    internal static void CopyFolder(DirectoryInfo source, string destination) {
         RejectLink(source);
         Directory.CreateDirectory(destination);
         foreach (FileInfo file in source.EnumerateFiles()) {

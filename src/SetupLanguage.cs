@@ -1,7 +1,7 @@
 /*
  * Holds one process-wide language flag that Text uses to choose between the Portuguese and English
  * strings. It defaults to English unless the UI culture is Portuguese. Set changes the flag and
- * writes en or pt to setup-language.txt under home.
+ * writes en or pt to setup-language.txt under home, and Load reads that choice back at start.
  */
 using System.Globalization;
 using System.IO;
@@ -18,6 +18,14 @@ internal static class SetupLanguage {
 
     internal static string Text(string portuguese, string english) =>
         English ? english : portuguese;
+
+    // A missing or unreadable file, or other text, keeps the system default.
+    internal static void Load(string home) {
+        try {
+            string saved = File.ReadAllText(Path.Combine(home, "setup-language.txt")).Trim();
+            if (saved is "en" or "pt") English = saved == "en";
+        } catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+    }
 
     internal static void Set(string home, bool english) {
         English = english;
