@@ -152,14 +152,19 @@ sealed class Builder {
         File.Exists(GameExecutable(output)) && File.Exists(Path.Combine(output, "image.bin")) &&
         File.Exists(Path.Combine(output, "calsatra_vk.dll"));
     /// <summary>
+    /// Opens home's build.lock with FileShare.None; a second opener fails with IOException.
+    /// </summary>
+    FileStream LockBuild() {
+        Directory.CreateDirectory(home);
+        return new(Path.Combine(home, "build.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+    }
+    /// <summary>
     /// Opens build.lock with FileShare.None and holds it until the method returns, so a second
     /// opener fails with IOException instead of running at the same time. The installation and
     /// running-game checks happen while the lock is held.
     /// </summary>
     internal (int Imported, string? BackupDirectory) ImportSaves(string source, string output) {
-        Directory.CreateDirectory(home);
-        using FileStream lockFile = new(Path.Combine(home, "build.lock"),
-            FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using FileStream lockFile = LockBuild();
         if (!CanUpdate(output)) throw new IOException(SetupLanguage.Text("Seleciona primeiro uma instalação do BelneLor.", "Select a BelneLor installation first."));
         if (GameRunning(output)) throw new IOException(SetupLanguage.Text("Fecha o jogo antes de importar as partidas.", "Close the game before importing saves."));
         return SaveImporter.Import(source, output);
@@ -173,9 +178,7 @@ sealed class Builder {
     internal async Task BuildAsync(string source, string output, bool warmShaders, bool dlss, bool fsr4,
         BuildProfile profile, IProgress<BuildUpdate> report, CancellationToken token) {
         output = Path.GetFullPath(output);
-        Directory.CreateDirectory(home);
-        using FileStream lockFile = new(Path.Combine(home, "build.lock"),
-            FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using FileStream lockFile = LockBuild();
         if (GameRunning(output)) throw new IOException(SetupLanguage.Text("Fecha o jogo antes de o compilar.", "Close the game before building it."));
         CheckDestination(output);
         await PrepareToolsAsync(report, token);
