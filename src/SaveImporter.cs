@@ -24,10 +24,10 @@ internal static class SaveImporter {
             throw new IOException(SetupLanguage.Text(
                 "Esta pasta já é a pasta de saves do Calsatra.",
                 "This is already the Calsatra save folder."));
-        // Walks from the save root up through its existing ancestors, so the destination is not
-        // reached through a link.
-        for (DirectoryInfo? check = new(root); check is not null && check.Exists; check = check.Parent)
-            RejectLink(check);
+        // Walks from the save root up through its ancestors and checks each one that exists, so the
+        // destination is not reached through a link.
+        for (DirectoryInfo? check = new(root); check is not null; check = check.Parent)
+            if (check.Exists) RejectLink(check);
         Directory.CreateDirectory(root);
         string? staging = Path.Combine(root, ".import-" + Guid.NewGuid().ToString("N"));
         // A backup is needed only when a destination already exists; the GUID suffix keeps two

@@ -30,7 +30,7 @@ public sealed class SaveTests {
     }
 
     [Fact]
-    public async Task ImportSaves_RefusesFolderWithoutSlot_AndFolderThatIsNotAnInstall() {
+    public async Task ImportSaves_RefusesFolderWithoutSlot_FolderThatIsNotAnInstall_AndSavesReachedThroughLink() {
         using Sandbox sandbox = new();
         Builder builder = new();
         string output = await sandbox.BuildInstallAsync(builder);
@@ -42,5 +42,10 @@ public sealed class SaveTests {
         string saves = SaveFolder(sandbox, "saves", ("slot_00", "progress"));
         IOException noInstall = Assert.Throws<IOException>(() => builder.ImportSaves(saves, sandbox.At("elsewhere")));
         Assert.Equal("Select a BelneLor installation first.", noInstall.Message);
+
+        Directory.CreateSymbolicLink(Path.Combine(output, "user"), Directory.CreateDirectory(sandbox.At("linked")).FullName);
+        IOException linked = Assert.Throws<IOException>(() => builder.ImportSaves(saves, output));
+        Assert.Equal("Select the original save folder without shortcuts or links to other folders.", linked.Message);
+        Assert.Empty(Directory.GetFileSystemEntries(sandbox.At("linked")));
     }
 }
