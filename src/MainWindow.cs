@@ -9,27 +9,13 @@
  */
 using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Win32;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Media;
-using System.Threading;
-using System.Threading.Tasks;
-using System.IO.Compression;
-using System.Runtime.InteropServices;
-using System.Xml.Linq;
 using System.Windows.Threading;
 
 namespace BelneLor
 {
-    public partial class MainWindow: Window,
-        System.Windows.Markup.IComponentConnector
+    public partial class MainWindow: Window
     {
         /// <summary>
         /// Preferences file in the builder's home folder: line one is the destination and line two
@@ -86,8 +72,8 @@ namespace BelneLor
             LoadLanguageResources();
             // Setting the index raises SelectionChanged. ChangeLanguage returns early because the
             // index already matches the loaded language.
-            LanguagePicker.SelectedIndex = !SetupLanguage.English ? 1 : 0;
-            VersionLabel.Text = T("Versão 0.1.6", "Version 0.1.6");
+            LanguagePicker.SelectedIndex = SetupLanguage.English ? 0 : 1;
+            VersionLabel.Text = T($"Versão {Builder.Version}", $"Version {Builder.Version}");
             HardwareInfo.Text = BuildProfile.Detect().Description;
             // Flushes queued log lines in batches every 240 ms at background priority, so frequent
             // build messages do not redraw the log box once per line.
@@ -174,7 +160,7 @@ namespace BelneLor
             try { SetupLanguage.Set(builder.Home, LanguagePicker.SelectedIndex == 0); }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException) { AppendLog(error.Message); }
             LoadLanguageResources();
-            VersionLabel.Text = T("Versão 0.1.6", "Version 0.1.6");
+            VersionLabel.Text = T($"Versão {Builder.Version}", $"Version {Builder.Version}");
             HardwareInfo.Text = BuildProfile.Detect().Description;
             Status.Text = T("Escolhe a tua cópia do jogo", "Choose your game copy");
             Detail.Text = T("As ferramentas são preparadas no primeiro uso.", "Tools are prepared on first use.");
@@ -270,9 +256,8 @@ namespace BelneLor
             LanguagePicker.IsEnabled = idle && !gameRunning;
             // Source, destination and build options are locked only during an operation, not while
             // the game runs.
-            var installDestinationChangeable = idle;
-            FileButton.IsEnabled = FolderButton.IsEnabled = DestinationButton.IsEnabled = installDestinationChangeable;
-            WarmShaders.IsEnabled = EnableFsr4.IsEnabled = EnableDlss.IsEnabled = installDestinationChangeable;
+            FileButton.IsEnabled = FolderButton.IsEnabled = DestinationButton.IsEnabled = idle;
+            WarmShaders.IsEnabled = EnableFsr4.IsEnabled = EnableDlss.IsEnabled = idle;
             CheckButton.IsEnabled = idle && SourceBox.Text.Length > 0;
             // When an existing install can be updated, the build button turns into an update
             // button and works without a source path.
