@@ -51,7 +51,7 @@ sealed class Builder {
     /// Uses the same suffix as EngineVersion; for example, "0.1.5" gives
     /// home\kit\0.1.5-4aee236\tools\cpm.
     /// </summary>
-    string At(string version) => Path.Combine(home, "kit", version + "-4aee236", "tools", "cpm");
+    string CpmCache(string version) => Path.Combine(home, "kit", version + "-4aee236", "tools", "cpm");
     internal static bool HasFsr4(string output) => File.Exists(Path.Combine(output, ".calsatra-fsr"));
     internal static bool HasDlss(string output) => File.Exists(Path.Combine(output, "ngx", "nvngx_dlss.dll"));
     internal static string? InstalledVersion(string output) {
@@ -212,8 +212,8 @@ sealed class Builder {
             RemoveOwnedDirectory(staging);
         }
         string cache = Path.Combine(Tools, "cpm");
-        if (installed is not null && Directory.Exists(At(installed)) && !Directory.Exists(cache))
-            Directory.Move(At(installed), cache);
+        if (installed is not null && Directory.Exists(CpmCache(installed)) && !Directory.Exists(cache))
+            Directory.Move(CpmCache(installed), cache);
         List<string> args = ["-I", "nx2/make_game.py", output, "--jobs", profile.Jobs.ToString(CultureInfo.InvariantCulture)];
         if (warmShaders) args.Add("--warm-shaders");
         if (dlss) args.Add("--dlss");

@@ -9,11 +9,8 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.Json;
-using System.Threading.Tasks;
 
 namespace BelneLor;
 
@@ -65,11 +62,11 @@ internal static class ReleaseUpdater {
     // A setup can consume only the exact downloaded release for this program.
     // Older updates and unrelated files are left untouched.
     internal static void RememberInstalledUpdate(string home) {
-        string agentDirectory = Path.Combine(home, "updates");
-        string package = Path.Combine(agentDirectory, Current, PackageName);
+        string updates = Path.Combine(home, "updates");
+        string package = Path.Combine(updates, Current, PackageName);
         if (!File.Exists(package)) return;
 
-        string checkpoint = Path.Combine(agentDirectory, "current.txt");
+        string checkpoint = Path.Combine(updates, "current.txt");
         string temporary = checkpoint + "." + Guid.NewGuid().ToString("N");
         try {
             // A checkpoint that already names Current or a newer version is kept, so the recorded

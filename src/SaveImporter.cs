@@ -29,7 +29,7 @@ internal static class SaveImporter {
         for (DirectoryInfo? check = new(root); check is not null; check = check.Parent)
             if (check.Exists) RejectLink(check);
         Directory.CreateDirectory(root);
-        string? staging = Path.Combine(root, ".import-" + Guid.NewGuid().ToString("N"));
+        string staging = Path.Combine(root, ".import-" + Guid.NewGuid().ToString("N"));
         // A backup is needed only when a destination already exists; the GUID suffix keeps two
         // imports made in the same second apart.
         string? backup = Directory.Exists(destination)
